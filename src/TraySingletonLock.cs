@@ -202,7 +202,10 @@ internal sealed class TraySingletonLock : IDisposable
             @"Global\ObteZa.Tray.Singleton.Notify." + hash);
     }
 
-    private static (string SingletonName, string NotificationName) NamesForCurrentStateRoot()
+    /// <summary>
+    /// The tray's state folder: OBTEZA_STATE_ROOT, else LocalApplicationData\ObteZa\state.
+    /// </summary>
+    internal static string ResolveStateRoot()
     {
         var stateRoot = Environment.GetEnvironmentVariable("OBTEZA_STATE_ROOT");
         if (string.IsNullOrWhiteSpace(stateRoot))
@@ -215,11 +218,16 @@ internal sealed class TraySingletonLock : IDisposable
                 "state");
         }
 
+        return stateRoot;
+    }
+
+    private static (string SingletonName, string NotificationName) NamesForCurrentStateRoot()
+    {
         // Without a SID no per-user name can be formed; TryAcquire turns the exception into a
         // refusal.
         var sid = WindowsIdentity.GetCurrent().User?.Value
             ?? throw new InvalidOperationException("Cannot identify tray user.");
-        return NamesFor(stateRoot, sid);
+        return NamesFor(ResolveStateRoot(), sid);
     }
 
     internal static bool TryAcquire(
