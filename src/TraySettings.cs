@@ -65,7 +65,9 @@ internal sealed class TraySettings
     {
         // Zero and negatives are rejected so a poll interval or timeout can never be zero; 0 for
         // statusPollIntervalSeconds gives 5.
+        // TryGetInt32 throws on a non-number, which would drop every other field to its default.
         return element.TryGetProperty(name, out var value)
+            && value.ValueKind == JsonValueKind.Number
             && value.TryGetInt32(out var parsed)
             && parsed > 0
                 ? parsed

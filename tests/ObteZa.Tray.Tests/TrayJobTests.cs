@@ -23,10 +23,16 @@ public sealed class TrayJobTests : IDisposable
         Directory.Delete(_stateRoot, recursive: true);
     }
 
-    [Fact]
-    public async Task TrayShowsOnlineAndRestartsAKilledServer()
+    // A killed server's exit asks the policy at once; a stopped one is restarted after the status
+    // checks time out.
+    [Theory]
+    [InlineData("KILL")]
+    [InlineData("STOP")]
+    public async Task TrayShowsOnlineAndRestartsAKilledOrHungServer(string signal)
     {
-        File.WriteAllText(Path.Combine(_stateRoot, "config.json"), """{ "tray": { "statusPollIntervalSeconds": 1, "httpTimeoutSeconds": 1 } }""");
+        File.WriteAllText(Path.Combine(_stateRoot, "config.json"), """
+            { "tray": { "statusPollIntervalSeconds": 1, "httpTimeoutSeconds": 1, "serverStartupGraceSeconds": 1 } }
+            """);
         File.WriteAllText(Path.Combine(_stateRoot, "connector-status.json"), """{ "state": "RUNNING" }""");
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -41,7 +47,7 @@ public sealed class TrayJobTests : IDisposable
         using var server = Process.GetProcessesByName("node").Single(process =>
             File.ReadAllText($"/proc/{process.Id}/stat").Split(") ")[1].Split(' ')[1] == Environment.ProcessId.ToString());
         var killedPid = server.Id;
-        server.Kill();
+        Process.Start("kill", $"-{signal} {killedPid}").WaitForExit();
 
         var exits = Path.Combine(_stateRoot, "logs", "server-process-exits.jsonl");
         await WaitFor(() => Task.FromResult(File.Exists(exits) && File.ReadAllText(exits).Contains($"\"pid\":{killedPid}")));
