@@ -8,11 +8,14 @@ using Xunit;
 
 namespace ObteZa.Tray.Tests;
 
-public sealed class TrayJobTests : IDisposable
+/// <summary>
+/// Points OBTEZA_STATE_ROOT at a fresh folder for each test.
+/// </summary>
+public abstract class StateRootTests : IDisposable
 {
-    private readonly string _stateRoot = Directory.CreateTempSubdirectory("obteza-tray-").FullName;
+    protected readonly string _stateRoot = Directory.CreateTempSubdirectory("obteza-tray-").FullName;
 
-    public TrayJobTests()
+    protected StateRootTests()
     {
         Environment.SetEnvironmentVariable("OBTEZA_STATE_ROOT", _stateRoot);
     }
@@ -22,6 +25,10 @@ public sealed class TrayJobTests : IDisposable
         Environment.SetEnvironmentVariable("OBTEZA_STATE_ROOT", null);
         Directory.Delete(_stateRoot, recursive: true);
     }
+}
+
+public sealed class TrayJobTests : StateRootTests
+{
 
     // A killed server's exit asks the policy at once; a stopped one is restarted after the status
     // checks time out.

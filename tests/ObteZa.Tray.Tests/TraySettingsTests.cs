@@ -2,21 +2,8 @@ using Xunit;
 
 namespace ObteZa.Tray.Tests;
 
-public sealed class TraySettingsTests : IDisposable
+public sealed class TraySettingsTests : StateRootTests
 {
-    private readonly string _stateRoot = Directory.CreateTempSubdirectory("obteza-settings-").FullName;
-
-    public TraySettingsTests()
-    {
-        Environment.SetEnvironmentVariable("OBTEZA_STATE_ROOT", _stateRoot);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("OBTEZA_STATE_ROOT", null);
-        Directory.Delete(_stateRoot, recursive: true);
-    }
-
     private TraySettings LoadFromStateRoot(string json)
     {
         File.WriteAllText(Path.Combine(_stateRoot, "config.json"), json);
