@@ -39,7 +39,8 @@ internal sealed class TraySingletonLock : IDisposable
         try
         {
             var (singletonName, notificationName) = NamesForCurrentStateRoot();
-            // Fails if either mutex is held elsewhere, so old and new trays exclude each other.
+            // Fails if the per-folder mutex is held elsewhere, or the shared one while an older tray
+            // runs in this session, so old and new trays exclude each other.
             if (!TryAcquireWithLegacy(singletonName, notificationName, MutexName, out singleton))
             {
                 return false;
@@ -68,7 +69,7 @@ internal sealed class TraySingletonLock : IDisposable
         }
     }
 
-    internal static bool HasOtherTrayInSession()
+    internal static bool HasOtherTrayInSession(bool countGuarded = false)
     {
         using var current = Process.GetCurrentProcess();
         var currentStartedAt = current.StartTime;
@@ -86,9 +87,9 @@ internal sealed class TraySingletonLock : IDisposable
                         process.Id,
                         process.SessionId,
                         process.StartTime,
-                        HasSingletonGuard(process)))
+                        !countGuarded && HasSingletonGuard(process)))
                     {
-                        // One unguarded older peer is enough to decline.
+                        // One older peer, unguarded unless guarded ones count, is enough to decline.
                         return true;
                     }
                 }
@@ -162,8 +163,10 @@ internal sealed class TraySingletonLock : IDisposable
     {
         singleton = null;
         // The shared mutex is taken first; if the per-folder one then fails, it is released below
-        // so it is not held by a tray that will exit.
-        if (!TryAcquireMutex(legacyMutexName, out var legacyMutex) || legacyMutex is null)
+        // so it is not held by a tray that will exit. Another user's tray may hold it, so it only
+        // refuses while an older tray runs in this session.
+        if ((!TryAcquireMutex(legacyMutexName, out var legacyMutex) || legacyMutex is null)
+            && HasOtherTrayInSession(countGuarded: true))
         {
             return false;
         }
@@ -183,8 +186,8 @@ internal sealed class TraySingletonLock : IDisposable
         {
         }
 
-        legacyMutex.ReleaseMutex();
-        legacyMutex.Dispose();
+        legacyMutex?.ReleaseMutex();
+        legacyMutex?.Dispose();
         return false;
     }
 

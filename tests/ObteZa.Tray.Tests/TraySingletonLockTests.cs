@@ -22,14 +22,15 @@ public sealed class TraySingletonLockTests
     }
 
     [Fact]
-    public void EitherHeldMutexRefusesUntilDisposed()
+    public void HeldFolderMutexRefusesUntilDisposedButAnotherUsersSharedOneDoesNot()
     {
         var name = @"Global\ObteZa.Tray.Test." + Guid.NewGuid().ToString("N");
         var legacyName = name + ".Legacy";
         Assert.True(TraySingletonLock.TryAcquireWithLegacy(name, name + ".Notify", legacyName, out var held));
 
         Assert.False(AcquireElsewhere(name, legacyName + ".Other"));
-        Assert.False(AcquireElsewhere(name + ".Other", legacyName));
+        // As for another user's tray: no older tray runs in this session.
+        Assert.True(AcquireElsewhere(name + ".Other", legacyName));
         held!.Dispose();
         Assert.True(AcquireElsewhere(name, legacyName));
     }
