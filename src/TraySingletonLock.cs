@@ -133,8 +133,8 @@ internal sealed class TraySingletonLock : IDisposable
 
     private static bool HasSingletonGuard(Process process)
     {
-        var tray = process.MainModule?.FileName;
-        if (string.IsNullOrEmpty(tray))
+        var executablePath = process.MainModule?.FileName;
+        if (string.IsNullOrEmpty(executablePath))
         {
             // Without an image path the binary's marker cannot be proven absent, so default to
             // the disruption-averse answer.
@@ -143,9 +143,9 @@ internal sealed class TraySingletonLock : IDisposable
 
         // The mutex name lives in the managed assembly beside the executable; fall back to the
         // executable itself when there is none.
-        var dll = Path.ChangeExtension(tray, ".dll");
+        var dll = Path.ChangeExtension(executablePath, ".dll");
         // The whole file is read on each check, which costs time for large binaries.
-        return ContainsSingletonGuard(File.Exists(dll) ? dll : tray);
+        return ContainsSingletonGuard(File.Exists(dll) ? dll : executablePath);
     }
 
     internal static bool ContainsSingletonGuard(string binaryPath)
